@@ -36,13 +36,13 @@ namespace NetworkAnalysis
         /// </summary>
         static Dictionary<string, Dictionary<string, int>> dnsQueryOrAnswerTable = new Dictionary<string, Dictionary<string, int>>();
         /// <summary>
-        /// Parallel to dnsQueryOrAnswerTable. It holds the time each (source IP, name) pair was
-        /// first counted, and the flood window is measured from it.
+        /// Parallel to dnsQueryOrAnswerTable. It holds the time each (source IP, name) pair's
+        /// flood window started, and the window is measured from it.
         /// </summary>
         static Dictionary<string, Dictionary<string, DateTime>> firstRequestTime = new Dictionary<string, Dictionary<string, DateTime>>();
         static HashSet<IPAddress> trustedDhcpServers = new HashSet<IPAddress>(); // To keep track of known good DHCP servers
         /// <summary>
-        /// Set only from a DHCP packet whose message-type byte is 3. Until it is set, no server-ID
+        /// Set only from a DHCP packet whose message-type byte is 5 (ACK). Until it is set, no server-ID
         /// change can raise an alert.
         /// </summary>
         private static IPAddress lastKnownDhcpServerId = null; // to track the last known legitimate DHCP server ID 
@@ -300,7 +300,7 @@ namespace NetworkAnalysis
                 }
 
                 // open the device for packet capture
-                device.Open(DeviceMode.Promiscuous);
+                device.Open(DeviceModes.Promiscuous);
 
                 // set the filter to capture only specific packets
                 device.Filter = filter;
@@ -345,7 +345,7 @@ namespace NetworkAnalysis
                         opts.CheckDns = Console.ReadLine()?.Trim();
                     }
 
-                    device.OnPacketArrival += (sender, e) => StartDnsSpoofingAnalysis(e, device, opts.CheckDns, opts.LogFile);
+                    StartDnsSpoofingAnalysis(device, opts.CheckDns, opts.LogFile);
                 }
                 else
                 {
@@ -357,6 +357,9 @@ namespace NetworkAnalysis
 
                 // start capturing packets
                 device.StartCapture();
+
+                // capture until the user presses enter
+                Console.ReadLine();
             }
             catch (Exception ex)
             {
@@ -419,13 +422,13 @@ namespace NetworkAnalysis
         }
 
         // function to handle all and certain protocols packets
-        private static void HandleAllOrCertainProtocols(CaptureEventArgs e, ICaptureDevice dev, string logFile)
+        private static void HandleAllOrCertainProtocols(PacketCapture e, ICaptureDevice dev, string logFile)
         {
             // parse the packet using PacketDotNet
             var currentTime = DateTime.Now;
             string timeString = currentTime.ToString("HH:mm:ss");
 
-            var packet = PacketDotNet.Packet.ParsePacket(e.Packet.LinkLayerType, e.Packet.Data);            
+            var packet = PacketDotNet.Packet.ParsePacket(e.GetPacket().LinkLayerType, e.GetPacket().Data);            
             var ipv4Packet = packet.Extract<IPv4Packet>();
             var ipv6Packet = packet.Extract<IPv6Packet>();
             var ethernetPacket = packet.Extract<EthernetPacket>();
@@ -455,8 +458,8 @@ namespace NetworkAnalysis
                         Console.WriteLine($"Internal IP packet: Source IP: {ipv4Packet.SourceAddress}, Destination IP: {ipv4Packet.DestinationAddress}");
                     }
 
-                    // print source and destination ports for TCP or UDP packets if payload data exists
-                    if (ipv4Packet.PayloadData != null && ipv4Packet.PayloadData.Length > 0)
+                    // print source and destination ports for TCP or UDP packets if a payload packet exists
+                    if (ipv4Packet.PayloadPacket != null)
                     {
                         if (tcpPacket != null)
                         {
@@ -483,8 +486,8 @@ namespace NetworkAnalysis
                         Console.WriteLine($"Внутренний IP пакет: IP-адрес источника: {ipv4Packet.SourceAddress}, IP-адрес назначения: {ipv4Packet.DestinationAddress}");
                     }
 
-                    // print source and destination ports for TCP or UDP packets if payload data exists
-                    if (ipv4Packet.PayloadData != null && ipv4Packet.PayloadData.Length > 0)
+                    // print source and destination ports for TCP or UDP packets if a payload packet exists
+                    if (ipv4Packet.PayloadPacket != null)
                     {
                         if (tcpPacket != null)
                         {
@@ -517,8 +520,8 @@ namespace NetworkAnalysis
                         Console.WriteLine($"Internal IPv6 packet: Source IP: {ipv6Packet.SourceAddress}, Destination IP: {ipv6Packet.DestinationAddress}");
                     }
 
-                    // print source and destination ports for TCP or UDP packets if payload data exists
-                    if (ipv6Packet.PayloadData != null && ipv6Packet.PayloadData.Length > 0)
+                    // print source and destination ports for TCP or UDP packets if a payload packet exists
+                    if (ipv6Packet.PayloadPacket != null)
                     {
                         // The transport layer is looked up here from the IPv6 payload because the
                         // variables above hold IPv4 payloads only.
@@ -550,8 +553,8 @@ namespace NetworkAnalysis
                         Console.WriteLine($"Внутренний IPv6 пакет: IP-адрес источника: {ipv6Packet.SourceAddress}, IP-адрес назначения: {ipv6Packet.DestinationAddress}");
                     }
 
-                    // print source and destination ports for TCP or UDP packets if payload data exists
-                    if (ipv6Packet.PayloadData != null && ipv6Packet.PayloadData.Length > 0)
+                    // print source and destination ports for TCP or UDP packets if a payload packet exists
+                    if (ipv6Packet.PayloadPacket != null)
                     {
                         var ipv6TcpPacket = ipv6Packet.PayloadPacket as TcpPacket;
                         var ipv6UdpPacket = ipv6Packet.PayloadPacket as UdpPacket;
@@ -752,13 +755,13 @@ namespace NetworkAnalysis
         }
 
         // function to start DNS spoofing analysis 
-        private static void StartDnsSpoofingAnalysis(CaptureEventArgs e, ICaptureDevice dev, string userDomain, string logFile)
+        private static void StartDnsSpoofingAnalysis(ICaptureDevice dev, string userDomain, string logFile)
         {
             dev.OnPacketArrival += (sender, e) =>
             {
                 // A new resolver client is created for each packet handled.
                 LookupClient client = new LookupClient();
-                var packet = PacketDotNet.Packet.ParsePacket(e.Packet.LinkLayerType, e.Packet.Data);
+                var packet = PacketDotNet.Packet.ParsePacket(e.GetPacket().LinkLayerType, e.GetPacket().Data);
                 var ipPacket = packet.Extract<IPv4Packet>();
                 var udpPacket = ipPacket?.PayloadPacket as UdpPacket;
 
@@ -808,8 +811,8 @@ namespace NetworkAnalysis
                                     firstRequestTime[sourceIp] = new Dictionary<string, DateTime>();
                                 }
 
-                                // check if IP already contains dname, otherwise make a table with his first request
-                                if (!dnsQueryOrAnswerTable[sourceIp].ContainsKey(queryDname))
+                                // start a new window for dname on its first request or when the last one began 3 s or more ago
+                                if (!dnsQueryOrAnswerTable[sourceIp].ContainsKey(queryDname) || (DateTime.Now - firstRequestTime[sourceIp][queryDname]).TotalSeconds >= 3)
                                 {
                                     dnsQueryOrAnswerTable[sourceIp][queryDname] = 0;
                                     firstRequestTime[sourceIp][queryDname] = DateTime.Now;
@@ -817,15 +820,14 @@ namespace NetworkAnalysis
 
                                 // increment counter and check for flooding
                                 dnsQueryOrAnswerTable[sourceIp][queryDname] += 1;
-                                // The window is measured from the first packet ever counted for
-                                // this pair. Neither the count nor the start time is reset
-                                // anywhere in this method.
+                                // The window is measured from the start of this pair's current
+                                // window.
                                 var timeDifference = DateTime.Now - firstRequestTime[sourceIp][queryDname];
 
                                 // An alert fires when a pair reaches 50 packets while less than 3
-                                // seconds have passed since its first one. For example, the 50th
-                                // query at 2.1 s alerts, and so does every later packet still
-                                // under 3 s; the 50th arriving at 3.4 s never alerts.
+                                // seconds have passed since its window started. For example, the
+                                // 50th query at 2.1 s alerts, and so does every later packet still
+                                // under 3 s.
                                 if (dnsQueryOrAnswerTable[sourceIp][queryDname] >= 50 && timeDifference.TotalSeconds < 3)
                                 {
                                     Console.ForegroundColor = ConsoleColor.Red; // Set text color to red 
@@ -882,7 +884,7 @@ namespace NetworkAnalysis
             };
 
             // open the device for packet capture
-            dev.Open(DeviceMode.Promiscuous);
+            dev.Open(DeviceModes.Promiscuous);
 
             // set the filter to capture only specific packets
             dev.Filter = "tcp port 53 or udp port 53";
@@ -1048,9 +1050,9 @@ namespace NetworkAnalysis
         }
 
         // function to handle ARP spoofing and print packet information
-        private static void HandleArpSpoofing(CaptureEventArgs e, string logFile)
+        private static void HandleArpSpoofing(PacketCapture e, string logFile)
         {
-            var packet = PacketDotNet.Packet.ParsePacket(e.Packet.LinkLayerType, e.Packet.Data);
+            var packet = PacketDotNet.Packet.ParsePacket(e.GetPacket().LinkLayerType, e.GetPacket().Data);
             var arpPacket = packet.Extract<ArpPacket>();
 
             if (arpPacket != null)
@@ -1141,10 +1143,10 @@ namespace NetworkAnalysis
         }
 
         // function to handle DHCP spoofing
-        private static void HandleDhcpSpoofing(CaptureEventArgs e, string logFile)
+        private static void HandleDhcpSpoofing(PacketCapture e, string logFile)
         {
             // parse the packet using PacketDotNet
-            var packet = PacketDotNet.Packet.ParsePacket(e.Packet.LinkLayerType, e.Packet.Data);
+            var packet = PacketDotNet.Packet.ParsePacket(e.GetPacket().LinkLayerType, e.GetPacket().Data);
             var ipPacket = packet.Extract<IPv4Packet>();
             var dhcpPacket = packet.Extract<DhcpV4Packet>();
 
@@ -1194,13 +1196,13 @@ namespace NetworkAnalysis
         private static void HandleDhcpPacket(DhcpV4Packet dhcpPacket, string time, string logFile)
         {
             // extract DHCP message type option
-            var messageTypeOption = dhcpPacket.GetOptions().FirstOrDefault(opt => opt.OptionType == DhcpV4OptionType.DhcpMessageType);
-            // A missing or empty message-type option gives 0. A 0 never matches the value 3 that
-            // updates lastKnownDhcpServerId.
+            var messageTypeOption = dhcpPacket.GetOptions().FirstOrDefault(opt => opt.OptionType == DhcpV4OptionType.DHCPMsgType);
+            // A missing or empty message-type option gives 0. A 0 never matches the value 5 (ACK)
+            // that updates lastKnownDhcpServerId.
             byte messageType = messageTypeOption != null && messageTypeOption.Data != null && messageTypeOption.Data.Length > 0 ? messageTypeOption.Data[0] : (byte)0;
 
             // extract DHCP server ID option
-            var serverIdOption = dhcpPacket.GetOptions().FirstOrDefault(opt => opt.OptionType == DhcpV4OptionType.ServerIdentifier);           
+            var serverIdOption = dhcpPacket.GetOptions().FirstOrDefault(opt => opt.OptionType == DhcpV4OptionType.DHCPServerId);           
             
             if (serverIdOption != null)
             {
@@ -1232,7 +1234,7 @@ namespace NetworkAnalysis
 
                         Console.ResetColor();
                     }
-                    else if (messageType == 3)
+                    else if (messageType == 5)
                     {
                         // only update the trusted DHCP server ID if it is an ACK packet
                         lastKnownDhcpServerId = serverId;
@@ -1274,7 +1276,7 @@ namespace NetworkAnalysis
 
                         Console.ResetColor();
                     }
-                    else if (messageType == 3)
+                    else if (messageType == 5)
                     {
                         // only update the trusted DHCP server ID if it is an ACK packet
                         lastKnownDhcpServerId = serverId;
@@ -1360,9 +1362,9 @@ namespace NetworkAnalysis
         }    
 
         // function to handle ICMP redirecting
-        private static void HandleIcmpRedirects(CaptureEventArgs e, string logFile)
+        private static void HandleIcmpRedirects(PacketCapture e, string logFile)
         {
-            var packet = PacketDotNet.Packet.ParsePacket(e.Packet.LinkLayerType, e.Packet.Data);
+            var packet = PacketDotNet.Packet.ParsePacket(e.GetPacket().LinkLayerType, e.GetPacket().Data);
             var ipPacket = packet.Extract<IPv4Packet>();
             var icmpPacket = ipPacket?.PayloadPacket as IcmpV4Packet;
 
@@ -1383,7 +1385,7 @@ namespace NetworkAnalysis
                     Console.WriteLine($"ICMP Packet: {icmpPacket}");
 
                     // check for ICMP redirect type (type=5) and TTL=255
-                    if (icmpPacket != null && icmpPacket.TypeCode == IcmpV4TypeCode.RedirectDatagramForTheHost && ipPacket.TimeToLive == 255)
+                    if (icmpPacket != null && icmpPacket.TypeCode == IcmpV4TypeCode.RedirectHost && ipPacket.TimeToLive == 255)
                     {
                         // alert for potential ICMP redirect attack
                         Console.ForegroundColor = ConsoleColor.Red;
@@ -1418,7 +1420,7 @@ namespace NetworkAnalysis
                     Console.WriteLine($"ICMP пакет: {icmpPacket}");
 
                     // check for ICMP redirect type (type=5) and TTL=255
-                    if (icmpPacket != null && icmpPacket.TypeCode == IcmpV4TypeCode.RedirectDatagramForTheHost && ipPacket.TimeToLive == 255)
+                    if (icmpPacket != null && icmpPacket.TypeCode == IcmpV4TypeCode.RedirectHost && ipPacket.TimeToLive == 255)
                     {
                         // alert for potential ICMP redirect attack
                         Console.ForegroundColor = ConsoleColor.Red;
