@@ -88,19 +88,19 @@ namespace NetworkAnalysis.Tests
         public static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 
         // waits until the output shows the text the given number of times
-        public string WaitFor(string text, int times = 1, int seconds = 20)
+        public string WaitFor(string text, int times = 1)
         {
-            return WaitUntil(() => Output, text, times, seconds);
+            return WaitUntil(() => Output, text, times);
         }
 
         public string WaitForLog(string text)
         {
-            return WaitUntil(() => File.Exists(LogFile) ? File.ReadAllText(LogFile) : "", text, 1, 20);
+            return WaitUntil(() => File.Exists(LogFile) ? File.ReadAllText(LogFile) : "", text, 1);
         }
 
-        static string WaitUntil(Func<string> read, string text, int times, int seconds)
+        static string WaitUntil(Func<string> read, string text, int times)
         {
-            var end = DateTime.Now.AddSeconds(seconds);
+            var end = DateTime.Now.AddSeconds(20);
             string seen;
             while (Count(seen = read(), text) < times)
             {
