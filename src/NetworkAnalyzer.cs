@@ -294,6 +294,13 @@ namespace NetworkAnalysis
                     }
                     
                     string input = Console.ReadLine();
+
+                    // end of input leaves nothing to capture
+                    if (input == null)
+                    {
+                        return;
+                    }
+
                     opts.Protocol = input.ToLower();
                     RunOptions(opts);
                     return; 
@@ -327,7 +334,7 @@ namespace NetworkAnalysis
                     Regex regex = new Regex(@"^(\w+\.)*\w+\.\w+$");
 
                     // Loops until the user enters a matching domain. Console.ReadLine returning
-                    // null leaves CheckDns null, so the prompt repeats.
+                    // null at the end of input ends the run.
                     while (string.IsNullOrWhiteSpace(opts.CheckDns) || !regex.IsMatch(opts.CheckDns))
                     {
                         if (currentCulture.TwoLetterISOLanguageName == "en")
@@ -343,6 +350,11 @@ namespace NetworkAnalysis
                         }
 
                         opts.CheckDns = Console.ReadLine()?.Trim();
+
+                        if (opts.CheckDns == null)
+                        {
+                            return;
+                        }
                     }
 
                     StartDnsSpoofingAnalysis(device, opts.CheckDns, opts.LogFile);
@@ -687,8 +699,8 @@ namespace NetworkAnalysis
                 // read new command line input from the user
                 string newInput = Console.ReadLine();
 
-                // check if the user wants to exit
-                if (newInput.Equals("exit", StringComparison.OrdinalIgnoreCase))
+                // check if the user wants to exit or the input has ended
+                if (newInput == null || newInput.Equals("exit", StringComparison.OrdinalIgnoreCase))
                 {
                     if (currentCulture.TwoLetterISOLanguageName == "en")
                     {
@@ -1384,8 +1396,8 @@ namespace NetworkAnalysis
                     Console.WriteLine($"Received IP packet: {ipPacket}");
                     Console.WriteLine($"ICMP Packet: {icmpPacket}");
 
-                    // check for ICMP redirect type (type=5) and TTL=255
-                    if (icmpPacket != null && icmpPacket.TypeCode == IcmpV4TypeCode.RedirectHost && ipPacket.TimeToLive == 255)
+                    // check for ICMP redirect type (type=5, any code) and TTL=255
+                    if (icmpPacket != null && ((ushort)icmpPacket.TypeCode >> 8) == 5 && ipPacket.TimeToLive == 255)
                     {
                         // alert for potential ICMP redirect attack
                         Console.ForegroundColor = ConsoleColor.Red;
@@ -1419,8 +1431,8 @@ namespace NetworkAnalysis
                     Console.WriteLine($"Полученный IP пакет: {ipPacket}");
                     Console.WriteLine($"ICMP пакет: {icmpPacket}");
 
-                    // check for ICMP redirect type (type=5) and TTL=255
-                    if (icmpPacket != null && icmpPacket.TypeCode == IcmpV4TypeCode.RedirectHost && ipPacket.TimeToLive == 255)
+                    // check for ICMP redirect type (type=5, any code) and TTL=255
+                    if (icmpPacket != null && ((ushort)icmpPacket.TypeCode >> 8) == 5 && ipPacket.TimeToLive == 255)
                     {
                         // alert for potential ICMP redirect attack
                         Console.ForegroundColor = ConsoleColor.Red;

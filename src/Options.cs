@@ -11,7 +11,7 @@ namespace NetworkAnalysis
         [Option('i', "interface", Required = true, HelpText = "Network interface to capture traffic.")]
         public string Interface { get; set; }
 
-        [Option('p', "protocol", Required = true, Default = "all", HelpText = "Protocol to filter by (tcp, udp, icmp, or all).")]
+        [Option('p', "protocol", Default = "all", HelpText = "Protocol to filter by (tcp, udp, icmp, or all).")]
         public string Protocol { get; set; }
 
         /// <summary>

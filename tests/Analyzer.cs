@@ -85,6 +85,13 @@ namespace NetworkAnalysis.Tests
             Type($"-i {Interface} {arguments}");
         }
 
+        // closes the program's input: true when the program then ends within the time limit
+        public bool EndInput()
+        {
+            process.StandardInput.Close();
+            return process.WaitForExit(20000);
+        }
+
         public static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 
         // waits until the output shows the text the given number of times

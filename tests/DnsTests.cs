@@ -30,6 +30,15 @@ namespace NetworkAnalysis.Tests
         }
 
         [Fact]
+        public void EndsWhenTheInputEndsAtTheDomainPrompt()
+        {
+            using var analyzer = new Analyzer();
+            analyzer.Start("-p 53 --chckdns nodot");
+            analyzer.WaitFor("Please enter a domain for DNS spoofing check:");
+            Assert.True(analyzer.EndInput());
+        }
+
+        [Fact]
         public void WarnsOfFloodingWithin3SecondsOfTheWindowStart()
         {
             using var analyzer = new Analyzer();
