@@ -591,7 +591,6 @@ namespace NetworkAnalysis
                 // read.
                 if (udpPacket.DestinationPort == 53 || udpPacket.SourcePort == 53)
                 {
-                    var sourceIp = ipv4Packet.SourceAddress.ToString();
                     var (queryDname, isAnswer) = ExtractDnsQueryName(udpPacket.PayloadData);
 
                     // set text color to blue
