@@ -1245,7 +1245,7 @@ namespace NetworkAnalysis
 
                         Console.ResetColor();
                     }
-                    else if (messageType == 5)
+                    else if (messageType == (byte)DhcpV4MessageType.Ack)
                     {
                         // only update the trusted DHCP server ID if it is an ACK packet
                         lastKnownDhcpServerId = serverId;
@@ -1287,7 +1287,7 @@ namespace NetworkAnalysis
 
                         Console.ResetColor();
                     }
-                    else if (messageType == 5)
+                    else if (messageType == (byte)DhcpV4MessageType.Ack)
                     {
                         // only update the trusted DHCP server ID if it is an ACK packet
                         lastKnownDhcpServerId = serverId;
