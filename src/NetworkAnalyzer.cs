@@ -1458,9 +1458,9 @@ namespace NetworkAnalysis
         // function to check if the IP address is local
         private static bool IsInternalIPAddress(IPAddress ipAddress)
         {
-            string internalGateway1 = "192.168.1.";
-            string internalGateway2 = "192.168.0.";
-            return ipAddress.ToString().StartsWith(internalGateway1) || ipAddress.ToString().StartsWith(internalGateway2);
+            string internalPrefix1 = "192.168.1.";
+            string internalPrefix2 = "192.168.0.";
+            return ipAddress.ToString().StartsWith(internalPrefix1) || ipAddress.ToString().StartsWith(internalPrefix2);
         }
 
         // function to print a line equal to the console window size
