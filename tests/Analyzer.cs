@@ -24,6 +24,8 @@ namespace NetworkAnalysis.Tests
         // the veth ends made by run.sh: the program captures on one, the tests send on the other
         const string CaptureEnd = "nacap";
         const string SendEnd = "nasend";
+        // how long any wait for the program lasts
+        static readonly TimeSpan TimeLimit = TimeSpan.FromSeconds(20);
 
         readonly Process process;
         readonly StringBuilder output = new StringBuilder();
@@ -89,7 +91,7 @@ namespace NetworkAnalysis.Tests
         public bool EndInput()
         {
             process.StandardInput.Close();
-            return process.WaitForExit(20000);
+            return process.WaitForExit(TimeLimit);
         }
 
         public static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
@@ -107,7 +109,7 @@ namespace NetworkAnalysis.Tests
 
         static string WaitUntil(Func<string> read, string text, int times)
         {
-            var end = DateTime.Now.AddSeconds(20);
+            var end = DateTime.Now + TimeLimit;
             string seen;
             while (Count(seen = read(), text) < times)
             {
@@ -133,7 +135,7 @@ namespace NetworkAnalysis.Tests
         // capture starts a moment after the list is printed: sends the frame until it is shown
         public void SendUntilShown(byte[] frame, string text)
         {
-            var end = DateTime.Now.AddSeconds(20);
+            var end = DateTime.Now + TimeLimit;
             do
             {
                 Send(frame);
